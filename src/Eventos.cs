@@ -18,7 +18,7 @@ namespace SaludPC
     public static class Eventos
     {
         /// <summary>Construye un filtro XPath con los criterios indicados.</summary>
-        public static string XPath(string[] proveedores, int[] ids, int dias, int[] niveles)
+        public static string XPath(string[] proveedores, int[] ids, int dias, int[] niveles = null)
         {
             var partes = new List<string>();
             if (proveedores != null && proveedores.Length > 0)
@@ -102,7 +102,7 @@ namespace SaludPC
         }
 
         /// <summary>Cuenta eventos del criterio indicado; null si el registro no se pudo consultar.</summary>
-        public static int? Contar(string log, string[] proveedores, int[] ids, int dias, int[] niveles)
+        public static int? Contar(string log, string[] proveedores, int[] ids, int dias, int[] niveles = null)
         {
             // Capped at 20000, so the count never goes above 20000 even if the log holds more.
             List<EventoInfo> l = Leer(log, XPath(proveedores, ids, dias, niveles), 20000, false);

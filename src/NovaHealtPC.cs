@@ -294,7 +294,7 @@ namespace SaludPC
 
         public void Seccion(string nombre) { categoria = nombre; }
 
-        public Resultado Agregar(string metrica, string valor, Estado e, string rango, string detalle)
+        public Resultado Agregar(string metrica, string valor, Estado e, string rango, string detalle = "")
         {
             // Each result takes the category set by the most recent call to Seccion. Null text
             // becomes an empty string so the report never holds nulls.
@@ -304,7 +304,7 @@ namespace SaludPC
         }
 
         // numerica: evalua contra el umbral
-        public Resultado Medir(string metrica, string clave, double? v, string unidad, int decimales, string detalle)
+        public Resultado Medir(string metrica, string clave, double? v, string unidad, int decimales = 0, string detalle = "")
         {
             // A missing value is reported as "No disponible", but it still shows the range when
             // the key is defined.
@@ -323,7 +323,7 @@ namespace SaludPC
         {
             return Agregar(metrica, valor, Estado.Info, "", detalle);
         }
-        public Resultado NoDisp(string metrica, string motivo, string clave, string unidad)
+        public Resultado NoDisp(string metrica, string motivo, string clave = null, string unidad = null)
         {
             // A null key means there is no threshold to show, so the range stays empty instead of
             // being logged as an undefined key.
