@@ -32,6 +32,10 @@ public sealed class EquipoPrueba : IDisposable
         return this;
     }
 
+    /// <summary>wmi.json o eventos.json escritos con comillas simples, para leerlos mejor en las pruebas.</summary>
+    public EquipoPrueba Wmi(string json) { return Archivo("wmi.json", json.Replace('\'', '"')); }
+    public EquipoPrueba Eventos(string json) { return Archivo("eventos.json", json.Replace('\'', '"')); }
+
     /// <summary>Líneas de sensores.txt: tipo, hardware, tipo de sensor, nombre, valor.</summary>
     public EquipoPrueba Sensores(params string[] lineas) { return Archivo("sensores.txt", string.Join("\n", lineas.Select(l => l.Replace('|', '\t'))) + "\n"); }
 
@@ -102,6 +106,12 @@ public static class Comun
         Resultado r = c.R.Resultados.FirstOrDefault(x => x.Metrica.StartsWith(metrica));
         Assert.True(r != null, "Falta la fila " + metrica + " entre: " + string.Join(" | ", c.R.Resultados.Select(x => x.Metrica)));
         return r;
+    }
+
+    /// <summary>Fecha CIM (la de WMI) a tantos días de hoy.</summary>
+    public static string FechaCim(double dias)
+    {
+        return DateTime.UtcNow.AddDays(dias).ToString("yyyyMMddHHmmss", System.Globalization.CultureInfo.InvariantCulture) + ".000000+000";
     }
 
     public static List<Lectura> Lecturas(params string[] lineas)
