@@ -83,7 +83,7 @@ public sealed class ClavePrueba : IDisposable
 public static class Comun
 {
     /// <summary>Un contexto armado como lo arma Program.Diagnosticar, con los reportes en una carpeta temporal.</summary>
-    public static Contexto Contexto()
+    public static Contexto Contexto(string dirReportes = null)
     {
         Contexto c = new Contexto();
         c.Op = Opciones.Leer(new string[0]);
@@ -92,7 +92,7 @@ public static class Comun
         c.U = Umbrales.Cargar(Path.Combine(c.DirBase, "umbrales.json"));
         c.R = new Reporte(c.U);
         c.DiasEventos = (int)c.U.Num("dias_eventos", 30);
-        c.DirReportes = Path.Combine(Path.GetTempPath(), "reportes_" + Guid.NewGuid().ToString("N"));
+        c.DirReportes = dirReportes ?? Path.Combine(Path.GetTempPath(), "reportes_" + Guid.NewGuid().ToString("N"));
         Directory.CreateDirectory(c.DirReportes);
         c.NombreBase = "prueba";
         c.Hist = Historial.Cargar(Path.Combine(c.DirReportes, "historial_smart.json"));

@@ -45,6 +45,28 @@ public class ProgramaTests
     }
 
     [Fact]
+    public void OfreceElDriverDeSensoresYLoInstala()
+    {
+        using (new EquipoPrueba())
+        {
+            Assert.False(Program.PawnIOInstalado());
+            if (Directory.Exists(Reportes)) Directory.Delete(Reportes, true);
+            try
+            {
+                Program.Main(new[] { "--sin-pausa", "--sin-carga", "--driver", "--sin-abrir" });
+                Assert.True(Program.PawnIOInstalado());
+                string texto = System.Net.WebUtility.HtmlDecode(File.ReadAllText(Directory.GetFiles(Reportes, "*.html").Single()));
+                Assert.Contains("<div><span>Sensores (driver PawnIO)</span>Instalado</div>", texto);
+            }
+            finally
+            {
+                using (RegistryKey hklm = RegistryKey.OpenBaseKey(RegistryHive.LocalMachine, RegistryView.Registry64))
+                    hklm.DeleteSubKeyTree(@"SOFTWARE\Microsoft\Windows\CurrentVersion\Uninstall\PawnIO", false);
+            }
+        }
+    }
+
+    [Fact]
     public void UnErrorFatalDevuelve3YDejaElRastro()
     {
         DateTime antes = DateTime.Now.AddSeconds(-1);

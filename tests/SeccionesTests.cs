@@ -186,7 +186,7 @@ public class SeccionesTests
     [Fact]
     public void BateriaDeUnPortatil()
     {
-        using (new EquipoPrueba().Wmi(Bateria("{'PowerOnline':true,'Charging':false,'Discharging':false}", 60)))
+        using (new EquipoPrueba().Wmi(Bateria("{'PowerOnline':true,'Charging':false,'Discharging':false}", 60)).Archivo("powercfg/batteryreport.html", "<html>informe</html>"))
         {
             Contexto c = Comun.Contexto();
             SaludPC.Inventario.Ejecutar(c);
@@ -198,6 +198,10 @@ public class SeccionesTests
             Assert.Equal(Estado.Aviso, Comun.Fila(c, "Ciclos de carga").Estado);
             Assert.Equal("Conectado, no cargando 60%", Comun.Fila(c, "Carga").Valor);
             Assert.Equal(Estado.Aviso, Comun.Fila(c, "Carga").Estado);
+            // El reporte de powercfg queda junto al reporte, como anexo.
+            Assert.Equal(new[] { "prueba_bateria.html" }, c.R.Anexos);
+            Assert.Equal("<html>informe</html>", File.ReadAllText(Path.Combine(c.DirReportes, "prueba_bateria.html")));
+            Assert.Equal("prueba_bateria.html", Comun.Fila(c, "Reporte detallado de Windows").Valor);
         }
     }
 
@@ -216,6 +220,7 @@ public class SeccionesTests
             ChequeoBateria.Ejecutar(c);
             Assert.Equal(esperado, Comun.Fila(c, "Carga").Estado);
             Assert.Equal(valor, Comun.Fila(c, "Carga").Valor);
+            Assert.Empty(c.R.Anexos);
         }
     }
 
@@ -251,6 +256,28 @@ public class SeccionesTests
             Assert.Equal(Estado.Critico, Comun.Fila(c, "Días encendido").Estado);
             Assert.Equal("75 s", Comun.Fila(c, "Tiempo de arranque").Valor);
             Assert.Equal("Notificación (sin activar)", Comun.Fila(c, "Activación de Windows").Valor);
+        }
+    }
+
+    // Las respuestas de PowerShell (stubs/tools/powershell.exe, en el PATH de stubs/equipo.sh).
+    [Theory]
+    [InlineData("Healthy", "Sin daño", Estado.Ok)]
+    [InlineData("NonRepairable", "Dañado, no reparable", Estado.Critico)]
+    [InlineData("Repairable", "Reparable", Estado.Aviso)]
+    [InlineData(null, "No disponible", Estado.NoDisponible)]
+    public void IntegridadYUltimaActualizacion(string imagen, string valor, Estado estado)
+    {
+        using (EquipoPrueba e = new EquipoPrueba().Archivo("powershell/Get-HotFix.txt", DateTime.Today.AddDays(-40).ToString("yyyy-MM-dd") + "|KB5000001\r\n"))
+        {
+            if (imagen != null) e.Archivo("powershell/Repair-WindowsImage.txt", imagen + "\r\n");
+            Contexto c = Comun.Contexto();
+            ChequeoSistema.Ejecutar(c);
+            Assert.Equal(valor, Comun.Fila(c, "Integridad del sistema").Valor);
+            Assert.Equal(estado, Comun.Fila(c, "Integridad del sistema").Estado);
+            Resultado hf = Comun.Fila(c, "Última actualización de Windows");
+            Assert.Equal("40 días", hf.Valor);
+            Assert.Equal(Estado.Aviso, hf.Estado);
+            Assert.Equal("KB5000001 del " + F.Fecha(DateTime.Today.AddDays(-40)), hf.Detalle);
         }
     }
 
