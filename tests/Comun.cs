@@ -37,12 +37,15 @@ public sealed class EquipoPrueba : IDisposable
     public EquipoPrueba Eventos(string json) { return Archivo("eventos.json", json.Replace('\'', '"')); }
 
     /// <summary>Líneas de sensores.txt: tipo, hardware, tipo de sensor, nombre, valor.</summary>
-    public EquipoPrueba Sensores(params string[] lineas) { return Archivo("sensores.txt", string.Join("\n", lineas.Select(l => l.Replace('|', '\t'))) + "\n"); }
+    public EquipoPrueba Sensores(params string[] lineas) { return Archivo("sensores.txt", TextoSensores(lineas)); }
+    private static string TextoSensores(string[] lineas) { return string.Join("\n", lineas.Select(l => l.Replace('|', '\t'))) + "\n"; }
 
     /// <summary>Reescribe sensores.txt al cabo de ms milisegundos, mientras el programa mide.</summary>
     public Thread SensoresDespues(int ms, params string[] lineas)
     {
-        Thread t = new Thread(() => { Thread.Sleep(ms); Sensores(lineas); });
+        // Se escribe aparte y se reemplaza de una vez, para que una lectura nunca vea el archivo a medias.
+        string ruta = Path.Combine(Dir, "sensores.txt");
+        Thread t = new Thread(() => { Thread.Sleep(ms); File.WriteAllText(ruta + ".nuevo", TextoSensores(lineas)); File.Replace(ruta + ".nuevo", ruta, null); });
         t.Start();
         return t;
     }
