@@ -299,7 +299,7 @@ namespace SaludPC
                 foreach (Disco d in discos)
                     if (!d.ConSmartctl && d.SerieNorm == serieN) return d;
                 foreach (Disco d in discos)
-                    if (!d.ConSmartctl && d.SerieNorm.Length >= 6 && (d.SerieNorm.Contains(serieN) || serieN.Contains(d.SerieNorm))) return d;
+                    if (!d.ConSmartctl && Math.Min(d.SerieNorm.Length, serieN.Length) >= 6 && (d.SerieNorm.Contains(serieN) || serieN.Contains(d.SerieNorm))) return d;
             }
             string modeloN = Disco.Normalizar(modelo);
             Disco unico = null;

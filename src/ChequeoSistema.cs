@@ -197,7 +197,7 @@ namespace SaludPC
                 if (skip) continue;
                 // Los de servicio de plantilla (sufijo _hex) que no corren en este instante son instancias por usuario
                 // que todavía no se han abierto en esta sesión: no es un fallo real.
-                if (nombre.IndexOf('_') > 0) continue;
+                if (System.Text.RegularExpressions.Regex.IsMatch(nombre, "_[0-9A-Fa-f]+$")) continue;
                 detenidos.Add(Wmi.S(f, "DisplayName") ?? nombre);
             }
             R.Medir("Servicios automáticos detenidos", "servicios_detenidos", detenidos.Count, "", 0,

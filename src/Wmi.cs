@@ -32,7 +32,8 @@ namespace SaludPC
                 opts.Rewindable = false;
 
                 using (var s = new ManagementObjectSearcher(scope, new ObjectQuery(consulta), opts))
-                    foreach (ManagementBaseObject o in s.Get())
+                using (var col = s.Get())
+                    foreach (ManagementBaseObject o in col)
                         lista.Add(o);
             }
             catch (Exception ex)

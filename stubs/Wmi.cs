@@ -75,6 +75,11 @@ namespace System.Management
         }
     }
 
+    public class ManagementObjectCollection : List<ManagementBaseObject>, IDisposable
+    {
+        public void Dispose() { }
+    }
+
     public class ManagementObjectSearcher : IDisposable
     {
         private readonly ManagementScope ambito;
@@ -82,9 +87,9 @@ namespace System.Management
 
         public ManagementObjectSearcher(ManagementScope scope, ObjectQuery query, EnumerationOptions options) { ambito = scope; consulta = query; }
 
-        public List<ManagementBaseObject> Get()
+        public ManagementObjectCollection Get()
         {
-            List<ManagementBaseObject> res = new List<ManagementBaseObject>();
+            ManagementObjectCollection res = new ManagementObjectCollection();
             Match m = Regex.Match(consulta.Texto, @"^\s*SELECT\s+(.+?)\s+FROM\s+(\w+)(?:\s+WHERE\s+(.+))?$", RegexOptions.IgnoreCase | RegexOptions.Singleline);
             if (!m.Success) throw new ArgumentException("Consulta no válida: " + consulta.Texto);
             string dir = Environment.GetEnvironmentVariable("EQUIPO");
