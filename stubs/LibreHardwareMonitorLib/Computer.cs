@@ -40,16 +40,15 @@ namespace LibreHardwareMonitor.Hardware
         private readonly List<IHardware> hardware = new List<IHardware>();
         public IList<IHardware> Hardware { get { return hardware.AsReadOnly(); } }
 
-        // Un hardware por cada (tipo, nombre) del archivo, si su grupo está habilitado.
+        // Un hardware por cada (tipo, nombre) del archivo, si su grupo está habilitado; sus sensores
+        // se leen en cada Update, que el programa llama antes de leerlos.
         public void Open()
         {
             hardware.Clear();
             foreach (Linea l in Linea.LeerArchivo())
             {
                 if (!Habilitado(l.TipoHw) || hardware.Exists(h => h.HardwareType == l.TipoHw && h.Name == l.Hw)) continue;
-                Equipo e = new Equipo(l.TipoHw, l.Hw);
-                e.Update();
-                hardware.Add(e);
+                hardware.Add(new Equipo(l.TipoHw, l.Hw));
             }
         }
 
