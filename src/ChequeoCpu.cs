@@ -10,7 +10,7 @@ namespace SaludPC
         /// <summary>[%CPU, cola del sistema] con 4 muestras en reposo</summary>
         public static double?[] MedirReposo()
         {
-            var alClaim = new List<double?>();
+            var aUso = new List<double?>();
             var aCola = new List<double?>();
             // This first read is discarded: formatted perf counters need a prior sample, so the
             // first value after opening is not a real rate and would skew the median.
@@ -22,12 +22,12 @@ namespace SaludPC
                 Thread.Sleep(1000);
                 var p = Wmi.Primero("root\\cimv2", "SELECT PercentProcessorTime FROM Win32_PerfFormattedData_PerfOS_Processor WHERE Name='_Total'");
                 var q = Wmi.Primero("root\\cimv2", "SELECT ProcessorQueueLength FROM Win32_PerfFormattedData_PerfOS_System");
-                alClaim.Add(Wmi.D(p, "PercentProcessorTime"));
+                aUso.Add(Wmi.D(p, "PercentProcessorTime"));
                 aCola.Add(Wmi.D(q, "ProcessorQueueLength"));
             }
             // Median for CPU use so one spike among the four samples does not dominate; the queue
             // is averaged. Either stays null if the helpers get no valid samples.
-            return new[] { Est.Mediana(alClaim), Est.Prom(aCola) };
+            return new[] { Est.Mediana(aUso), Est.Prom(aCola) };
         }
 
         /// <summary>
@@ -53,34 +53,34 @@ namespace SaludPC
             var r = c.R;
             r.Seccion("Procesador (CPU)");
 
-            var a = c.Reposo;
-            var a2 = c.Carga;
+            var reposo = c.Reposo;
+            var carga = c.Carga;
 
             // ---- temperatura ----
             string idTempCpu = c.EsLaptop ? "cpu_temp_reposo_laptop" : "cpu_temp_reposo";
-            if (a.CpuTemp.HasValue)
+            if (reposo.CpuTemp.HasValue)
             {
-                r.Medir("Temperatura en reposo", idTempCpu, a.CpuTemp, " °C", 0, c.EsLaptop ? "Rango de portátil" : "");
+                r.Medir("Temperatura en reposo", idTempCpu, reposo.CpuTemp, " °C", 0, c.EsLaptop ? "Rango de portátil" : "");
             }
             else
             {
                 r.NoDisp("Temperatura en reposo", c.MotivoSinSensor, idTempCpu, " °C");
             }
 
-            if (a2.Hecha && a2.TempMax.HasValue)
+            if (carga.Hecha && carga.TempMax.HasValue)
             {
-                var res = r.Medir("Temperatura en carga (máxima)", "cpu_temp_carga", a2.TempMax, " °C", 0,
-                    "Prueba de " + a2.Segundos + " s con todos los núcleos" +
-                    (a2.TempPromedio.HasValue ? " · promedio " + F.N(a2.TempPromedio.Value, 0) + " °C" : ""));
+                var res = r.Medir("Temperatura en carga (máxima)", "cpu_temp_carga", carga.TempMax, " °C", 0,
+                    "Prueba de " + carga.Segundos + " s con todos los núcleos" +
+                    (carga.TempPromedio.HasValue ? " · promedio " + F.N(carga.TempPromedio.Value, 0) + " °C" : ""));
                 // Critical is only lowered to a warning when the chip is a hot design and it spent
                 // under half the load test at TjMax; constant time at the limit stays critical.
-                if (res.Estado == Estado.Critico && CalienteDiseno(c.CpuNombre) && a2.FraccionEnTj < 0.5)
+                if (res.Estado == Estado.Critico && CalienteDiseno(c.CpuNombre) && carga.FraccionEnTj < 0.5)
                 {
                     res.Estado = Estado.Aviso;
                     res.Detalle += " · Este procesador está diseñado para llegar a 95–100 °C en carga total; lo preocupante sería el throttling constante.";
                 }
             }
-            else if (a2.Hecha)
+            else if (carga.Hecha)
             {
                 r.NoDisp("Temperatura en carga (máxima)", c.MotivoSinSensor, "cpu_temp_carga", " °C");
             }
@@ -93,31 +93,31 @@ namespace SaludPC
             double? pctBase = null;
             // The base frequency must be positive, otherwise the percentage below would divide by
             // zero.
-            if (a2.Hecha && a2.ClockProm.HasValue && c.CpuBaseMHz > 0)
+            if (carga.Hecha && carga.ClockProm.HasValue && c.CpuBaseMHz > 0)
             {
                 // Example: 3420 MHz average on a 3800 MHz base gives 90%.
-                pctBase = a2.ClockProm.Value / c.CpuBaseMHz * 100.0;
+                pctBase = carga.ClockProm.Value / c.CpuBaseMHz * 100.0;
                 r.MedirTexto("Frecuencia promedio bajo carga", "cpu_frecuencia_carga_pct", pctBase.Value,
-                    F.N(a2.ClockProm.Value, 0) + " MHz (" + F.N(pctBase.Value, 0) + "% de la base)", "% de la base",
+                    F.N(carga.ClockProm.Value, 0) + " MHz (" + F.N(pctBase.Value, 0) + "% de la base)", "% de la base",
                     "Frecuencia base: " + c.CpuBaseMHz + " MHz");
             }
             else
             {
-                r.NoDisp("Frecuencia promedio bajo carga", a2.Hecha ? c.MotivoSinSensor : "No se hizo la prueba de carga",
+                r.NoDisp("Frecuencia promedio bajo carga", carga.Hecha ? c.MotivoSinSensor : "No se hizo la prueba de carga",
                     "cpu_frecuencia_carga_pct", "% de la base");
             }
 
             // ---- throttling térmico ----
-            if (a2.Hecha && (a2.TempMax.HasValue || pctBase.HasValue))
+            if (carga.Hecha && (carga.TempMax.HasValue || pctBase.HasValue))
             {
                 bool frecuenciaBaja = pctBase.HasValue && pctBase.Value < 90;
                 // With no TjMax distance available, a peak of 95 °C or more is taken as reaching
                 // the limit.
-                bool tocaTjMax = a2.FraccionEnTj >= 0.5
-                                 || (!a2.DistTjMin.HasValue && a2.TempMax.HasValue && a2.TempMax.Value >= 95);
+                bool tocaTjMax = carga.FraccionEnTj >= 0.5
+                                 || (!carga.DistTjMin.HasValue && carga.TempMax.HasValue && carga.TempMax.Value >= 95);
                 // Near the limit means any time at TjMax, or finishing within the configured
                 // margin (default 3 °C) of it.
-                bool casiTj = a2.FraccionEnTj > 0 || (a2.DistTjMin.HasValue && a2.DistTjMin.Value <= c.U.Num("cpu_margen_tjmax", 3));
+                bool casiTj = carga.FraccionEnTj > 0 || (carga.DistTjMin.HasValue && carga.DistTjMin.Value <= c.U.Num("cpu_margen_tjmax", 3));
 
                 string umbrales = "🟢 No · 🟡 Ocasional · 🔴 Constante";
                 // Critical needs both a frequency under 90% of base and reaching TjMax; either one
@@ -130,7 +130,7 @@ namespace SaludPC
                 else if (tocaTjMax || casiTj)
                 {
                     r.Agregar("Throttling térmico o de potencia", "Ocasional", Estado.Aviso, umbrales,
-                        "La CPU toca su límite térmico" + (a2.DistTjMin.HasValue ? " (quedó a " + F.N(a2.DistTjMin.Value, 0) + " °C del TjMax)" : "") + ".");
+                        "La CPU toca su límite térmico" + (carga.DistTjMin.HasValue ? " (quedó a " + F.N(carga.DistTjMin.Value, 0) + " °C del TjMax)" : "") + ".");
                 }
                 else if (frecuenciaBaja)
                 {
@@ -144,11 +144,11 @@ namespace SaludPC
             }
             else
             {
-                r.NoDisp("Throttling térmico o de potencia", a2.Hecha ? c.MotivoSinSensor : "No se hizo la prueba de carga", null, null);
+                r.NoDisp("Throttling térmico o de potencia", carga.Hecha ? c.MotivoSinSensor : "No se hizo la prueba de carga", null, null);
             }
 
             // ---- voltaje ----
-            var vcore = Est.Max2(a.Vcore, a2.VcoreMax);
+            var vcore = Est.Max2(reposo.Vcore, carga.VcoreMax);
             if (vcore.HasValue)
             {
                 r.Medir("Voltaje Vcore (máximo observado)", "cpu_vcore", vcore, " V", 3, "");
@@ -163,13 +163,13 @@ namespace SaludPC
                 "Un uso alto sin programas abiertos suele indicar un proceso colgado o malware");
             // The queue is divided per core so the same limit fits any core count. Example: queue
             // 6 on 4 cores gives 1.5. With no core count the value stays null.
-            double? cporN = colaReposo.HasValue && c.CpuNucleos > 0 ? colaReposo.Value / c.CpuNucleos : (double?)null;
-            r.Medir("Cola del procesador (por núcleo)", "cpu_cola_por_nucleo", cporN, "", 2,
+            double? colaPorNucleo = colaReposo.HasValue && c.CpuNucleos > 0 ? colaReposo.Value / c.CpuNucleos : (double?)null;
+            r.Medir("Cola del procesador (por núcleo)", "cpu_cola_por_nucleo", colaPorNucleo, "", 2,
                 colaReposo.HasValue ? "Cola total: " + F.N(colaReposo.Value, 1) : "");
 
-            if (a2.Hecha && a2.UsoProm.HasValue)
+            if (carga.Hecha && carga.UsoProm.HasValue)
             {
-                r.Info("Uso durante la prueba de carga", F.N(a2.UsoProm.Value, 0) + "%", "Debe acercarse a 100%");
+                r.Info("Uso durante la prueba de carga", F.N(carga.UsoProm.Value, 0) + "%", "Debe acercarse a 100%");
             }
 
             // ---- WHEA ----

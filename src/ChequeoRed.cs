@@ -103,7 +103,7 @@ namespace SaludPC
 
             // Dos destinos: un solo destino puede caerse por sí solo y no es culpa de la máquina
             double mejorInternet = double.MaxValue;
-            double enviados = 0, respondidos = 0;
+            double enviados = 0, perdidos = 0;
             string mejorDestino = "";
             List<string> usados = new List<string>();
             foreach (string d in c.U.Lista("ping_destinos"))
@@ -113,18 +113,18 @@ namespace SaludPC
                 double[] r = HacerPing(ip, 50);
                 // Each destination adds 50 packets. r[1] × 50 / 100 turns its loss percentage back
                 // into a packet count; for example, 20% gives 10.
-                enviados += 50; respondidos += Math.Round(r[1] * 50 / 100.0);
+                enviados += 50; perdidos += Math.Round(r[1] * 50 / 100.0);
                 usados.Add(d);
                 // The reported latency is from the destination with the lowest average that
                 // answered at least once.
                 if (r[1] < 100 && r[0] < mejorInternet) { mejorInternet = r[0]; mejorDestino = d; }
             }
             // With no valid IP in the list, nothing is sent and the result counts as 100% loss.
-            double perdida = enviados > 0 ? (respondidos / enviados) * 100.0 : 100;
+            double perdida = enviados > 0 ? (perdidos / enviados) * 100.0 : 100;
             if (enviados > 0 && perdida < 100)
             {
                 R.Medir("Ping a internet (" + mejorDestino + ")", "ping_internet_ms", mejorInternet, " ms", 0, "Promedio de 50 paquetes al destino más rápido");
-                R.Medir("Pérdida de paquetes", "perdida_paquetes_pct", perdida, "%", 1, F.N(respondidos, 0) + " de " + F.N(enviados, 0) + " paquetes hacia " + string.Join(" y ", usados.ToArray()));
+                R.Medir("Pérdida de paquetes", "perdida_paquetes_pct", perdida, "%", 1, F.N(perdidos, 0) + " de " + F.N(enviados, 0) + " paquetes hacia " + string.Join(" y ", usados.ToArray()));
             }
             else R.Agregar("Ping a internet", "Sin respuesta", Estado.Critico, R.U.Rango("ping_internet_ms", " ms"),
                 "No hay salida a internet o un firewall bloquea el ping.");

@@ -15,9 +15,9 @@ namespace SaludPC {
 
       // ---- Antivirus (Centro de seguridad) ----
       string nombreProp = null;
-      // def and def_firmas are set only by a third-party product (one whose name lacks "Defender")
-      // that reports real-time protection.
-      bool def = false, def_firmas = false;
+      // terceroActivo and terceroFirmasOk are set only by a third-party product (one whose name
+      // lacks "Defender") that reports real-time protection.
+      bool terceroActivo = false, terceroFirmasOk = false;
       List<string> otrosAv = new List<string>();
       // Every registered product is listed, including inactive ones, so the detail can name
       // everything that is installed.
@@ -34,7 +34,7 @@ namespace SaludPC {
         bool firmsOk = (st & 0x10) == 0;
         if (rt) {
           nombreProp = n; // el que está activo tiene prioridad sobre los inactivos
-          if (n.IndexOf("Defender", StringComparison.OrdinalIgnoreCase) < 0) { def = true; def_firmas = firmsOk; }
+          if (n.IndexOf("Defender", StringComparison.OrdinalIgnoreCase) < 0) { terceroActivo = true; terceroFirmasOk = firmsOk; }
         }
       }
       // Defender's own status is a fallback for when no third-party product is active. d may be
@@ -46,7 +46,7 @@ namespace SaludPC {
 
       // Order of precedence: third-party real-time product, then Defender real-time, then any
       // other real-time product, then installed but off (Critico), then nothing queryable.
-      if (def) R.Agregar("Antivirus activo y en tiempo real", nombreProp, Estado.Ok, "🟢 activo · 🔴 apagado", "Instalados: " + string.Join(", ", otrosAv.ToArray()));
+      if (terceroActivo) R.Agregar("Antivirus activo y en tiempo real", nombreProp, Estado.Ok, "🟢 activo · 🔴 apagado", "Instalados: " + string.Join(", ", otrosAv.ToArray()));
       else if (rtp == true) R.Agregar("Antivirus activo y en tiempo real", "Microsoft Defender", Estado.Ok, "🟢 activo · 🔴 apagado", "");
       else if (nombreProp != null) R.Agregar("Antivirus activo y en tiempo real", nombreProp, Estado.Ok, "🟢 activo · 🔴 apagado", "");
       else if (otrosAv.Count > 0 || d != null)
@@ -55,9 +55,9 @@ namespace SaludPC {
 
       // Signatures of a third-party product are judged only as up to date or not, because the
       // Security Center gives no age.
-      if (def)
-        R.Agregar("Firmas del antivirus", def_firmas ? "Al día" : "Desactualizadas",
-          def_firmas ? Estado.Ok : Estado.Aviso, c.U.Rango("antivirus_firmas_dias", " días"),
+      if (terceroActivo)
+        R.Agregar("Firmas del antivirus", terceroFirmasOk ? "Al día" : "Desactualizadas",
+          terceroFirmasOk ? Estado.Ok : Estado.Aviso, c.U.Rango("antivirus_firmas_dias", " días"),
           "Según el Centro de seguridad de Windows");
       else if (firmaDias != null && modo.IndexOf("Passive", StringComparison.OrdinalIgnoreCase) < 0)
         R.Medir("Antigüedad de las firmas del antivirus", "antivirus_firmas_dias", firmaDias, " días", 0, "Microsoft Defender");

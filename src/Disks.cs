@@ -85,12 +85,12 @@ namespace SaludPC
             // Example: "Disco 1: Samsung SSD (SSD, 500 GB, C: D:, USB)"; with no model the name
             // reads "desconocido".
             var t = (Numero.HasValue ? "Disco " + Numero.Value + ": " : "Disco: ") + (Modelo.Length > 0 ? Modelo : "desconocido");
-            var got = new List<string>();
-            got.Add(Tipo == "?" ? "tipo desconocido" : Tipo);
-            if (Capacidad.HasValue) got.Add(F.Bytes(Capacidad.Value));
-            if (Letras.Count > 0) got.Add(string.Join(" ", Letras.ToArray()));
-            if (EsUsb) got.Add("USB");
-            return t + " (" + string.Join(", ", got.ToArray()) + ")";
+            var partes = new List<string>();
+            partes.Add(Tipo == "?" ? "tipo desconocido" : Tipo);
+            if (Capacidad.HasValue) partes.Add(F.Bytes(Capacidad.Value));
+            if (Letras.Count > 0) partes.Add(string.Join(" ", Letras.ToArray()));
+            if (EsUsb) partes.Add("USB");
+            return t + " (" + string.Join(", ", partes.ToArray()) + ")";
         }
     }
     #endregion
