@@ -235,8 +235,7 @@ namespace SaludPC
                 if (serie.Length > 0) disco.Serie = serie;
                 string fw = Json.Str(obj, "firmware_version");
                 if (!String.IsNullOrEmpty(fw)) disco.Firmware = fw;
-                double? capacity = Json.Num(obj, "user_capacity", "bytes");
-                if (capacity.HasValue) disco.Capacidad = capacity;
+                if (cap.HasValue) disco.Capacidad = cap;
                 string protocolo = Json.Str(obj, "device", "protocol") ?? "";
                 double? rotacion = Json.Num(obj, "rotation_rate");
                 if (protocolo.Equals("NVMe", StringComparison.OrdinalIgnoreCase)) disco.Tipo = "NVMe";

@@ -109,7 +109,7 @@ namespace SaludPC
             // Kernel-Power 41 and event 6008 usually log the same shutdown. Taking the larger
             // count, rather than the sum, avoids counting it twice. If one query fails, the other
             // count is still used.
-            double? apagados = Est.Max2(p41.HasValue ? p41.Value : (double?)null, b6008.HasValue ? b6008.Value : (double?)null);
+            double? apagados = Est.Max2(p41, b6008);
             R.Medir("Apagados inesperados (últimos " + dias + " días)", "apagados_inesperados", apagados, "",
                 0, "Kernel-Power 41: " + (p41.HasValue ? p41.Value.ToString() : "?") + " · Evento 6008: " + (b6008.HasValue ? b6008.Value.ToString() : "?") +
                 ". Frecuentes suelen apuntar a la fuente de poder, cortes de luz o sobrecalentamiento.");

@@ -344,7 +344,7 @@ namespace SaludPC
         {
             Estado p = Estado.Ok;
             foreach (var r in Resultados)
-                if ((r.Estado == Estado.Critico || r.Estado == Estado.Aviso) && (int)r.Estado > (int)p) p = r.Estado;
+                if ((r.Estado == Estado.Critico || r.Estado == Estado.Aviso) && r.Estado > p) p = r.Estado;
             return p;
         }
         public int Contar(Estado e) { int n = 0; foreach (var r in Resultados) if (r.Estado == e) n++; return n; }

@@ -116,7 +116,7 @@ footer{color:var(--mut);font-size:12px;margin-top:24px}
             string resumen = peor == Estado.Critico ? "Hay problemas que atender" :
                              peor == Estado.Aviso ? "Todo funciona, con puntos para vigilar" : "Todo en orden";
             // Chips for the count of each state. Info results are not counted in any of them.
-            h.Append("<div class=\"banner ").Append(Clase(peor == Estado.Ok ? Estado.Ok : peor)).Append("\"><div class=\"big\">").Append(resumen).Append("</div><div class=\"chips\">");
+            h.Append("<div class=\"banner ").Append(Clase(peor)).Append("\"><div class=\"big\">").Append(resumen).Append("</div><div class=\"chips\">");
             h.Append("<span class=\"chip\">🔴 ").Append(nCr).Append(" problemas</span>");
             h.Append("<span class=\"chip\">🟡 ").Append(nAv).Append(" para vigilar</span>");
             h.Append("<span class=\"chip\">🟢 ").Append(nOk).Append(" sanos</span>");
@@ -171,7 +171,7 @@ footer{color:var(--mut);font-size:12px;margin-top:24px}
                     muestra.Add(x);
                     if (x.Estado == Estado.Critico) pc++;
                     if (x.Estado == Estado.Aviso) pv++;
-                    if ((x.Estado == Estado.Critico || x.Estado == Estado.Aviso) && (int)x.Estado > (int)peorCat)
+                    if ((x.Estado == Estado.Critico || x.Estado == Estado.Aviso) && x.Estado > peorCat)
                         peorCat = x.Estado;
                 }
                 bool inv = cat == "Inventario";
