@@ -7,7 +7,7 @@ using LibreHardwareMonitor.Hardware;
 
 namespace SaludPC {
   // ----------------------------------------------------------------------------
-  // Sección F: Windows – build, versión, edición y arquitectura.
+  // Windows – build, versión, edición y arquitectura.
   public class InfoWindows {
     public string Nombre = "Windows", Edicion = "", Version = "", Build = "", Arquitectura = "";
     public int BuildNum, Ubr;
@@ -40,7 +40,7 @@ namespace SaludPC {
   }
 
   // ----------------------------------------------------------------------------
-  // Sección 2: Inventario.
+  // Inventario.
   public static class Inventario {
     // Chassis types que se consideran portátil (DMTF).
     private static readonly int[] chasisPortatil = new int[] { 8, 9, 10, 11, 12, 14, 18, 21, 30, 31, 32 };
